@@ -52,12 +52,19 @@ namespace DeviceConnectorCOM.Tests
         [Fact]
         public void ReportsSafeForUntrustedCallersAndData()
         {
-            Guid riid = typeof(IDeviceConnectorCOM).GUID;
+            DeviceConnectorCOM control = new DeviceConnectorCOM();
+            Guid riid = new Guid("00020400-0000-0000-C000-000000000046"); // IDispatch, which IE asks about
             int supported;
             int enabled;
-            Assert.Equal(0, new DeviceConnectorCOM().GetInterfaceSafetyOptions(ref riid, out supported, out enabled));
+            Assert.Equal(0, control.GetInterfaceSafetyOptions(ref riid, out supported, out enabled));
             Assert.Equal(3, supported);
             Assert.Equal(3, enabled);
+            Assert.Equal(0, control.SetInterfaceSafetyOptions(ref riid, 3, 3));
+            Assert.Equal(unchecked((int)0x80004005), control.SetInterfaceSafetyOptions(ref riid, 8, 8));
+
+            riid = new Guid("37D84F60-42CB-11CE-8135-00AA004BB851"); // IPersistPropertyBag, which the control lacks
+            Assert.Equal(unchecked((int)0x80004002), control.GetInterfaceSafetyOptions(ref riid, out supported, out enabled));
+            Assert.Equal(unchecked((int)0x80004002), control.SetInterfaceSafetyOptions(ref riid, 3, 3));
         }
     }
 }

@@ -54,8 +54,23 @@ namespace DeviceConnectorCOM
             INTERFACE_USES_SECURITY_MANAGER = 8,
         }
 
+        private const int E_NOINTERFACE = unchecked((int)0x80004002);
+        private const int E_FAIL = unchecked((int)0x80004005);
+
+        // Only the interfaces that scripts call are safe: IDispatch and the control's own
+        private static bool IsScriptedInterface(Guid riid)
+        {
+            return riid == new Guid("00020400-0000-0000-C000-000000000046") || riid == typeof(IDeviceConnectorCOM).GUID;
+        }
+
         public int GetInterfaceSafetyOptions(ref System.Guid riid, out int pdwSupportedOptions,out int pdwEnabledOptions)
         {
+            if (!IsScriptedInterface(riid))
+            {
+                pdwSupportedOptions = 0;
+                pdwEnabledOptions = 0;
+                return E_NOINTERFACE;
+            }
             ObjectSafetyOptions ops = ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_CALLER | ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_DATA;
             pdwSupportedOptions = (int)ops;
             pdwEnabledOptions = (int)ops;
@@ -64,6 +79,10 @@ namespace DeviceConnectorCOM
 
         public int SetInterfaceSafetyOptions(ref Guid riid, int dwOptionSetMask, int dwEnabledOptions)
         {
+            if (!IsScriptedInterface(riid))
+                return E_NOINTERFACE;
+            if ((dwOptionSetMask & ~(int)(ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_CALLER | ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_DATA)) != 0)
+                return E_FAIL;
             return 0;
         }
         #endregion
