@@ -113,11 +113,11 @@ namespace DeviceConnectorCOM
         public delegate void ReceiveMessageEventHandler(string newValue);
 
         public event ReceiveMessageEventHandler receiveMessage;
-        private void fireReceiveMessageEvent(Object sender, EventArgs e)
+        private void fireReceiveMessageEvent(Object message, EventArgs e)
         {
             if (this.receiveMessage != null)   // if no one listens, it's null
             {
-                this.receiveMessage.Invoke((string)sender);
+                this.receiveMessage.Invoke((string)message);
             }
         }
         #endregion
